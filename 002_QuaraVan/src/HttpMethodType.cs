@@ -1,0 +1,13 @@
+namespace QuaraVan
+{
+    /// <summary>
+    /// HTTP verbs a call can use.
+    /// </summary>
+    public enum HttpMethodType
+    {
+        Get,
+        Post,
+        Put,
+        Delete
+    }
+}

@@ -17,7 +17,7 @@ namespace QuaraVan.Deserializers
     public class FrpcDeserializer : IRpcDeserializer
     {        
         private const int DT_PROTOCOL = 202;
-        private const int DT_METHODCALL = 100;
+        private const int DT_METHODCALL = 104;
         private const int DT_METHODRESPONSE = 112;
         private const int DT_METHODFAULT = 120;
 

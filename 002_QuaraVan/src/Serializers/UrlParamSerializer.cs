@@ -24,7 +24,7 @@ namespace QuaraVan.Serializers
 
             if (arrayPath.Length > 0)
             {
-                resultUrl += '/' + arrayPath;
+                resultUrl += arrayPath;
             }
 
             if (arrayParams.Length > 0)

@@ -116,6 +116,7 @@ namespace QuaraVan.Tests
             Assert.True(s["ok"]);
             Assert.Equal(RpcTypeId.E_NULL, s["none"].TypeId);
             Assert.Equal("a", (string) s["list"].GetAsArray()[1]);
+            Assert.Equal("{\"q\": \"x\", \"n\": 2, \"tags\": [\"a\"]}", args.DebugToString("", true));
         }
 
         static RpcCall UserCall()

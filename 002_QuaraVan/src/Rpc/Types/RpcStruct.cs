@@ -112,7 +112,7 @@ namespace QuaraVan.Rpc.Types
                 result += prefix + '{';
                 // Keys are quoted but not escaped, and members are joined as "key": value on one
                 // line.
-                result += string.Join(", ", m_Members.Select(m => "\"" + m.Key + "\": " + m.Value.DebugToString(prefix)));
+                result += string.Join(", ", m_Members.Select(m => "\"" + m.Key + "\": " + m.Value.DebugToString(prefix, jsonFormat)));
                 result += '}';
             }
             else

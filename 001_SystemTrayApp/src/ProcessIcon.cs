@@ -28,17 +28,12 @@ namespace SystemTrayApp
       {
         if (e.Button == MouseButtons.Left)
         {
-          Reporter.SendToReporter(Reporter.Action.BrowserStartByTray);
-          Utils.OpenBrowser(string.Empty);
+          StartBrowser(Reporter.Action.BrowserStartByTray);
         }
       };
 
       var menu = new ContextMenuStrip();
-      menu.Items.Add("Otevřít prohlížeč", null, (sender, e) =>
-      {
-        Reporter.SendToReporter(Reporter.Action.BrowserStartByContext);
-        Utils.OpenBrowser(string.Empty);
-      });
+      menu.Items.Add("Otevřít prohlížeč", null, (sender, e) => StartBrowser(Reporter.Action.BrowserStartByContext));
       menu.Items.Add("Ukončit", null, (sender, e) =>
       {
         Reporter.SendToReporter(Reporter.Action.EndByUser);
@@ -49,6 +44,12 @@ namespace SystemTrayApp
 
       BrowserCommunication.Start();
       Reporter.SendToReporter(Reporter.Action.Startup);
+    }
+
+    private static void StartBrowser(Reporter.Action action)
+    {
+      Reporter.SendToReporter(action);
+      Utils.OpenBrowser(string.Empty);
     }
 
     public void Dispose()

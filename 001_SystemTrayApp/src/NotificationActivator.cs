@@ -31,14 +31,18 @@ namespace SystemTrayApp
 
     public static void OnActivate(ToastNotification toast, ToastActivatedEventArgs args, string emailId)
     {
-      // One click can arrive through both the Activated event and COM. Entries older than 3
-      // seconds are dropped first, so only repeats within that window are suppressed.
-      CleanNotifications();
+      // One click can arrive through both the Activated event and COM, on different threads, so
+      // the table is locked. Entries older than 3 seconds are dropped first, so only repeats within
+      // that window are suppressed.
+      lock (_notifications)
+      {
+        CleanNotifications();
 
-      // Toast notification may be activated more than once - if has been activated, do nothing
-      if (_notifications.ContainsKey(emailId ?? string.Empty)) return;
-      // A null ID is stored as an empty string, so null and empty share one entry.
-      _notifications.Add(emailId ?? string.Empty, DateTime.Now);
+        // Toast notification may be activated more than once - if has been activated, do nothing
+        if (_notifications.ContainsKey(emailId ?? string.Empty)) return;
+        // A null ID is stored as an empty string, so null and empty share one entry.
+        _notifications.Add(emailId ?? string.Empty, DateTime.Now);
+      }
 
       Reporter.SendToReporter(Reporter.Action.NotificationClicked);
       if (Utils.IsBrowserRunning())

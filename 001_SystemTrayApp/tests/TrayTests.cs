@@ -146,6 +146,27 @@ namespace SystemTrayApp.Tests
     }
 
     [Fact]
+    public void ClicksOnTwoThreadsAtOnceAreSafe()
+    {
+      // the Activated event and COM deliver clicks on their own threads; no browser runs
+      Settings.Default["BrowserPath"] = "/bin/true";
+      Exception error = null;
+      bool clicking = true;
+      var repeats = new Thread(() =>
+      {
+        try { while (clicking) NotificationActivator.OnActivate(null, null, "60"); }
+        catch (Exception e) { error = e; }
+      });
+      repeats.Start();
+      for (int i = 61; i < 66 && error == null; i++)
+        new NotificationActivator().Activate("Norravex.cz", i.ToString(), null, 0);
+      clicking = false;
+
+      Assert.True(repeats.Join(10000));
+      Assert.Null(error);
+    }
+
+    [Fact]
     public void ToastClickWithoutABrowserStartsItOnTheEmail()
     {
       string browser = TrayRun.ScriptBrowser();

@@ -123,7 +123,7 @@ namespace QuaraVan.Tests
         {
             var args = new RpcStruct();
             args.AddMember("/", "7");
-            args.AddMember("name", "Jo");
+            args.AddMember("name", "Jo & Al");
             args.AddMember("age", 3);
             return new RpcCall("users", new List<RpcType> { args });
         }
@@ -136,7 +136,7 @@ namespace QuaraVan.Tests
 
             Assert.Equal("/users/7", server.Request.Url.AbsolutePath);
             Assert.Equal("application/x-www-form-urlencoded", server.Request.ContentType);
-            Assert.Equal("name=Jo&age=3", Encoding.UTF8.GetString(server.Body));
+            Assert.Equal("name=Jo%20%26%20Al&age=3", Encoding.UTF8.GetString(server.Body));
         }
 
         [Fact]
@@ -145,7 +145,7 @@ namespace QuaraVan.Tests
             using var server = new TestServer((r, b) => (200, "application/json", B("{}")));
             await Call(server, UserCall(), UrlParamSerializer.Instance, JsonDeserializer.Instance);
 
-            Assert.Equal("/users/7?name=Jo&age=3", server.Request.Url.PathAndQuery);
+            Assert.Equal("/users/7?name=Jo%20%26%20Al&age=3", server.Request.Url.PathAndQuery);
             Assert.Empty(server.Body);
         }
 

@@ -25,6 +25,7 @@ namespace QuaraVan.Tests
 
         public class Circle : Shape
         {
+            [DataMember(Name = "radius")] public double Radius { get; set; }
         }
 
         public class Order
@@ -45,7 +46,7 @@ namespace QuaraVan.Tests
             var order = new Order
             {
                 Items = new List<Item> { new Item { Id = 7, Name = "pen" } },
-                Shape = new Shape { Kind = "circle" },
+                Shape = new Circle { Kind = "circle", Radius = 2 },
                 Codes = new byte[] { 1, 2 },
                 Tags = new[] { "a", "b" },
             };
@@ -60,7 +61,7 @@ namespace QuaraVan.Tests
             var back = RoundTrip<Order>(rpc);
             Assert.Equal("pen", back.Items[0].Name);
             Assert.True(back.Items[0].Initialized);
-            Assert.IsType<Circle>(back.Shape);
+            Assert.Equal(2, Assert.IsType<Circle>(back.Shape).Radius);
             Assert.Equal(new byte[] { 1, 2 }, back.Codes);
             Assert.Equal(new[] { "a", "b" }, back.Tags);
         }

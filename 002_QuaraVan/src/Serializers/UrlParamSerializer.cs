@@ -19,7 +19,7 @@ namespace QuaraVan.Serializers
 
             var arrayParams = new StringBuilder();
 
-            // Shares the form encoder, so values are inserted without URL escaping.
+            // Shares the form encoder, so keys and values are URL-escaped the same way.
             var arrayPath = WwwFormUrlSerializer.SerializeArray(rpcCall.Parameters, arrayParams);
 
             if (arrayPath.Length > 0)

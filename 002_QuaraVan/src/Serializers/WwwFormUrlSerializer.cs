@@ -77,7 +77,7 @@ namespace QuaraVan.Serializers
                 // "/a/b".
                 if (item.Key == "/")
                 {
-                    result += '/' + BaseRpcTypeToString(item.Value);
+                    result += '/' + Uri.EscapeDataString(BaseRpcTypeToString(item.Value));
                 }
                 else
                 {
@@ -86,9 +86,9 @@ namespace QuaraVan.Serializers
                     if (sb.Length > 0)
                         sb.Append("&");
 
-                    // Keys and values are appended as is, so "&" or "=" inside them breaks the
-                    // pair structure.
-                    sb.Append(item.Key).Append("=").Append(BaseRpcTypeToString(item.Value));
+                    // Keys and values are escaped, so "&" or "=" inside them keeps the pair
+                    // structure.
+                    sb.Append(Uri.EscapeDataString(item.Key)).Append("=").Append(Uri.EscapeDataString(BaseRpcTypeToString(item.Value)));
                 }
             }
 

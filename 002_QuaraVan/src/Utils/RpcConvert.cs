@@ -249,11 +249,11 @@ namespace QuaraVan.Utils
                 }
 
                 RpcStruct rpcObj = (RpcStruct) rpcType;
-                // The properties come from the declared type before GetTargetType may switch to a
-                // derived type. Properties that only the derived type declares are never filled.
-                List<PropertyInfo> props = targetType.GetRuntimeProperties().Where(prop => prop.IsDefined(typeof(DataMemberAttribute), false)).ToList();
-
                 targetType = GetTargetType(targetType, conditionalTypeCreators, rpcObj);
+
+                // The properties come from the chosen type, so a derived type's own members are
+                // filled too.
+                List<PropertyInfo> props = targetType.GetRuntimeProperties().Where(prop => prop.IsDefined(typeof(DataMemberAttribute), false)).ToList();
 
                 // The chosen type needs a public parameterless constructor.
                 var obj = Activator.CreateInstance(targetType);
@@ -309,7 +309,7 @@ namespace QuaraVan.Utils
             foreach (ConditionalTypeDescriptorAttribute attr in condTypeCreators)
             {
                 RpcType member = rs[attr.RpcMemberName];
-                if (member != null && member.GetValue().Equals(attr.Value))
+                if (member != null && object.Equals(member.GetValue(), attr.Value))
                 {
                     return attr.CreateType;
                 }

@@ -107,7 +107,7 @@ namespace QuaraVan.Rpc.Types
 
                 for (var i = 0; i < m_Array.Count; i++)
                 {
-                    var value = m_Array[i];
+                    var value = m_Array[i] ?? new RpcNull();
                     if (i == m_Array.Count - 1)
                     {
                         result += value.DebugToString(prefix, jsonFormat);
@@ -129,7 +129,7 @@ namespace QuaraVan.Rpc.Types
                     result += Environment.NewLine;
                     for (var i = 0; i < m_Array.Count; i++)
                     {
-                        var value = m_Array[i];
+                        var value = m_Array[i] ?? new RpcNull();
                         // Index is padded to two characters, so indices from 0 to 9 line up with
                         // two-digit ones.
                         result += prefix + '\t' + "[" + $"{i,2}" + "]" + "(" + value.TypeId + ") = ";

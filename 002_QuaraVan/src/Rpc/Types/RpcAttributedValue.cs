@@ -37,9 +37,11 @@ namespace QuaraVan.Rpc.Types
                     if (i > 0)
                         result += ", ";
                 }
-                // Without attributes the trailing newline removed above is not restored.
-                result += ">\n";
+                result += ">";
             }
+
+            // The trailing newline removed above is restored, with or without attributes.
+            result += "\n";
 
             return result;
         }

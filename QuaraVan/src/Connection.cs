@@ -71,7 +71,7 @@ namespace QuaraVan
                     result = await setup.ProcessResultAsync(response);
                     if (response.IsSuccessStatusCode)
                     {
-                        return new RpcCallResult((int) response.StatusCode, null, setup.CancelToken.IsCancellationRequested, result);
+                        return new RpcCallResult(httpResult, null, setup.CancelToken.IsCancellationRequested, result);
                     }
 
                     // A non-2xx response that carries no headers at all is reported as 408.

@@ -140,7 +140,7 @@ namespace QuaraVan.Deserializers
                     // The seconds field is tried first; -1 means it cannot hold the date, so the
                     // packed five-byte fields are used instead, with years counted from 1600.
                     if (sec != -1)
-                        dateTime = Epox.AddSeconds(sec);
+                        dateTime = Epoch.AddSeconds(sec);
                     else
                     {
                         // Fields pack from bit 3 of the first byte: 6 bits seconds, 6 minutes, 5
@@ -236,7 +236,7 @@ namespace QuaraVan.Deserializers
             return result;
         }
 
-        private static DateTime Epox = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         public static FrpcDeserializer Instance = new FrpcDeserializer(false);
     }

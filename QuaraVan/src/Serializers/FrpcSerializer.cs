@@ -66,24 +66,23 @@ namespace QuaraVan.Serializers
                     bw.Write(binData, 0, binData.Length);
                     return;
                 case RpcTypeId.E_DATETIME:
-                    DateTime dt = (DateTime) value;
-                    DateTime dt1 = dt.ToUniversalTime();
+                    DateTime dt = ((DateTime) value).ToUniversalTime();
 
                     // DayOfWeek has Sunday as 0, so weekday runs 1..7 with Sunday as 1.
-                    int weekday = (int) dt1.DayOfWeek + 1;
-                    int second = dt1.Second;
-                    int minute = dt1.Minute;
-                    int hour = dt1.Hour;
-                    int day = dt1.Day;
-                    int month = dt1.Month;
+                    int weekday = (int) dt.DayOfWeek + 1;
+                    int second = dt.Second;
+                    int minute = dt.Minute;
+                    int hour = dt.Hour;
+                    int day = dt.Day;
+                    int month = dt.Month;
                     // The year is stored as an offset from 1600 in 11 bits: 3 bits in the fourth
                     // byte and 8 in the fifth, so the offset range is 0..2047.
-                    int year = dt1.Year - 1600;
+                    int year = dt.Year - 1600;
 
                     // The timezone is 0 because the value was converted to UTC.
                     bw.Write((byte) FrpcTypeId.DateTime); // header
                     bw.Write((sbyte) 0); // timezone
-                    bw.Write((int) -1); // microseconds
+                    bw.Write(-1); // microseconds
 
                     // Layout: byte 1 holds weekday (bits 0-2) and second bits 0-4. Byte 2 holds
                     // second bit 5, minute and hour bit 0. Byte 3 holds hour bits 1-4 and day bits
@@ -202,10 +201,9 @@ namespace QuaraVan.Serializers
         private void SerializeNonDataTypeHeader(BinaryWriter bw, FrpcTypeId typeId)
         {
             bw.Write((byte) 202);
-            bw.Write((byte) 17); // 17
-            // This matches m_FrpcMajorVersion and m_FrpcMinorVersion.
-            bw.Write((byte) 2); // major version
-            bw.Write((byte) 1); // minor version
+            bw.Write((byte) 17);
+            bw.Write(m_FrpcMajorVersion);
+            bw.Write(m_FrpcMinorVersion);
             bw.Write((byte) typeId); // frpc type
         }
 

@@ -36,7 +36,7 @@ namespace QuaraVan.Serializers
                     jsonResult = writer.ToString();
                     jsonWriter.Close();
                 }
-                requestMessage.Content = new StringContent(jsonResult, System.Text.Encoding.UTF8, "application/json");
+                requestMessage.Content = new StringContent(jsonResult, Encoding.UTF8, "application/json");
             }
 
             return requestMessage;

@@ -13,7 +13,7 @@ namespace QuaraVan.Rpc.Types
             : base(RpcTypeId.E_METHOD_CALL)
         {
             MethodName = methodName;
-            Parameters = new RpcArray(); ;
+            Parameters = new RpcArray();
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace QuaraVan.Rpc.Types
                 // line.
                 if (Parameters.Count > 0)
                 {
-                    result += Environment.NewLine; ;
+                    result += Environment.NewLine;
                     foreach (RpcType value in Parameters)
                     {
                         result += value.DebugToString(prefix + "\t");

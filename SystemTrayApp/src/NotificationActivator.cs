@@ -150,7 +150,7 @@ namespace SystemTrayApp
       var toRemove = new List<string>();
       foreach (var notification in _notifications)
       {
-        if (((TimeSpan)(DateTime.Now - notification.Value)).TotalSeconds > 3)
+        if ((DateTime.Now - notification.Value).TotalSeconds > 3)
         {
           toRemove.Add(notification.Key);
         }

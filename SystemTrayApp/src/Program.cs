@@ -133,15 +133,15 @@ namespace SystemTrayApp
         return;
       }
 
-      var currentFile = Directory.GetParent(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath).ToString();
+      var currentFolder = Directory.GetParent(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath).ToString();
 
 
       // Every sibling of the current settings folder is deleted, and the comparison ignores case
       // and trailing backslashes.
-      string[] dirs = Directory.GetDirectories(Directory.GetParent(currentFile).ToString());
+      string[] dirs = Directory.GetDirectories(Directory.GetParent(currentFolder).ToString());
       foreach (string dir in dirs)
       {
-        if (string.Compare(currentFile.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) != 0)
+        if (string.Compare(currentFolder.TrimEnd('\\'), dir.TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) != 0)
         {
           Directory.Delete(dir, true);
         }

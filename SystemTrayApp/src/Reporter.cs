@@ -124,7 +124,7 @@ namespace SystemTrayApp
 
     private static string Get(string uri)
     {
-      System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
+      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
       // Compressed responses are decoded transparently.
       request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
       using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -137,7 +137,7 @@ namespace SystemTrayApp
 
     private static async Task<String> GetAsync(string uri)
     {
-      System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
+      HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
       request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
       // Response, stream and reader are all disposed once the body has been read.
       using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync())
